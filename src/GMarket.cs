@@ -297,7 +297,7 @@ namespace SolvaVo.App.FreeSMS
 				aPost.AddItem("real_receiver", "I|" + package.Recipients[0] + "|1|입력||*|");
 				aPost.AddItem("msgReturnUrl", "/message/msg/msg_simple_send.php&ressend=&msgGun=1");
 				aPost.AddItem("chkReserve", "N");
-				aPost.AddItem("msg_length,short");
+				aPost.AddItem("msg_length", "short");
 				aPost.AddItem("message", aPage);
 				// The length is counted in EUC-KR bytes, matching BytesPerPage of 80.
 				aPost.AddItem("msgLen", TheKoreanEncoding.GetByteCount(aPage));

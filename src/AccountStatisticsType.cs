@@ -1,0 +1,7 @@
+namespace SolvaVo.App.FreeSMS
+{
+	enum AccountStatisticsType
+	{
+		GMarket
+	}
+}

@@ -301,7 +301,7 @@ namespace SolvaVo.App.FreeSMS
 				aPost.AddItem("message", aPage);
 				// The length is counted in EUC-KR bytes, matching BytesPerPage of 80.
 				aPost.AddItem("msgLen", TheKoreanEncoding.GetByteCount(aPage));
-				aPost.AddItem("msgLen2", 80);
+				aPost.AddItem("msgLen2", BytesPerPage);
 				aPost.AddItem("receiver", "I|" + package.Recipients[0] + "|1|입력|");
 				aPost.AddItem("callback", package.MyNumber);
 				TheWebAgent.ThePostHandler = aPost;

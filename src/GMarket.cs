@@ -258,12 +258,11 @@ namespace SolvaVo.App.FreeSMS
 		{
 			TheWebAgent.GoToNext("http://www.gmarket.co.kr/challenge/neo_gms/gms_get_remain.asp");
 			string aHTML = TheWebAgent.SendRequestAndReadAllHtml();
-            string[] aSubStrings;
-            // The remaining-allowance reply is five "|"-separated fields: field 0 is the allowance
-            // used as Max and field 4 the user name. Empty fields are dropped before the count
-            // check, so a blank field changes the count and is rejected.
-            aSubStrings = aHTML.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
-            if (aSubStrings.Length != 5)
+			// The remaining-allowance reply is five "|"-separated fields: field 0 is the allowance
+			// used as Max and field 4 the user name. Empty fields are dropped before the count
+			// check, so a blank field changes the count and is rejected.
+			string[] aSubStrings = aHTML.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+			if (aSubStrings.Length != 5)
 			{
 				throw new UnexpectedServerResponseException("http://www.gmarket.co.kr/challenge/neo_gms/gms_get_remain.asp");
 			}

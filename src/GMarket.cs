@@ -144,37 +144,37 @@ namespace SolvaVo.App.FreeSMS
 					throw new Exception("웹 서버의 응답이 예상과 다릅니다.");
 				}
 
-				SentHistory anH = new SentHistory();
-				anH.Recipients = new string[] { aRecipient };
+				SentHistory aHistory = new SentHistory();
+				aHistory.Recipients = new string[] { aRecipient };
 				// Dates are parsed with ko-KR rules, so the server's date text must follow that
 				// culture's format or this throws.
-				anH.Sent = DateTime.Parse(aDate, aCultureInfo);
-				anH.Message = aMessage;
+				aHistory.Sent = DateTime.Parse(aDate, aCultureInfo);
+				aHistory.Message = aMessage;
 				// The checks run in order, so a row matching several branches takes the first. For
 				// example total 3, success 1, fail 2 is neither all-success nor all-fail and
 				// becomes partial success; total 3, success 0, fail 1, wait 2 falls through to the
 				// full count text.
 				if (aNumTotalSent == aNumSuccessSent)
 				{
-					anH.Status = "성공";
+					aHistory.Status = "성공";
 				}
 				else if (aNumTotalSent == aNumFailSent)
 				{
-					anH.Status = "실패";
+					aHistory.Status = "실패";
 				}
 				else if (aNumTotalSent == aNumWaitSent)
 				{
-					anH.Status = "대기 중";
+					aHistory.Status = "대기 중";
 				}
 				else if (aNumSuccessSent > 0 && aNumFailSent > 0)
 				{
-					anH.Status = "일부 성공";
+					aHistory.Status = "일부 성공";
 				}
 				else
 				{
-					anH.Status = String.Format("전체 {0}, 성공 {1}, 실패 {2}, 대기 중 {3}", aNumTotalSent, aNumSuccessSent, aNumFailSent, aNumWaitSent);
+					aHistory.Status = String.Format("전체 {0}, 성공 {1}, 실패 {2}, 대기 중 {3}", aNumTotalSent, aNumSuccessSent, aNumFailSent, aNumWaitSent);
 				}
-				aHistoryList.Add(anH);
+				aHistoryList.Add(aHistory);
 			}
 
 
@@ -199,11 +199,11 @@ namespace SolvaVo.App.FreeSMS
 				anIndex = aHTML.IndexOf("<", aStart);
 				string aRecipient = aHTML.Substring(aStart, anIndex - aStart);
 
-				SentHistory aH = new SentHistory();
-				aH.Message = aMessage;
-				aH.Recipients = new string[] { aRecipient };
-				aH.Status = "실패";
-				aHistoryList.Add(aH);
+				SentHistory aHistory = new SentHistory();
+				aHistory.Message = aMessage;
+				aHistory.Recipients = new string[] { aRecipient };
+				aHistory.Status = "실패";
+				aHistoryList.Add(aHistory);
 			}
 
 			return aHistoryList.ToArray();

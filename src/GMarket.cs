@@ -251,7 +251,7 @@ namespace SolvaVo.App.FreeSMS
 			StringPost aPost3 = new StringPost();
 			aPost3.AddItemRange(aParser[0].InputElements);
 			TheWebAgent.ThePostHandler = aPost3;
-			anHtml = TheWebAgent.SendRequestAndReadAllHtml();
+			TheWebAgent.SendRequestAndReadAllHtml();
 		}
 
 		public AccountStatistics GetStatus()
